@@ -18,7 +18,7 @@ namespace Licensing;
 internal sealed class WebViewForm : Form
 {
     #region fields
-    private HostBridge? hostBridge;
+    private WebMessageBridge? hostBridge;
     private readonly Microsoft.Web.WebView2.WinForms.WebView2 WV = new() { Dock = DockStyle.Fill };
     #endregion
 
@@ -271,7 +271,7 @@ internal sealed class WebViewForm : Form
 
             // The bridge is created only after the handlers and scripts are set up, and before the
             // first navigation.
-            hostBridge = new HostBridge(cw);
+            hostBridge = new WebMessageBridge(cw);
             cw.Navigate(StringTable.GetString427());
         }
         catch (Exception ex)

@@ -11,7 +11,7 @@ internal sealed record ClockState(DateTimeOffset MaximumSeenUtc);
 
 internal sealed record ClockMarker(string Nonce);
 
-internal sealed class MonotonicClock
+internal sealed class MonotonicClock : IClock
 {
     private static readonly TimeSpan MaximumCrossTierGap = TimeSpan.FromHours(6);
 
@@ -23,6 +23,8 @@ internal sealed class MonotonicClock
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         StringTable.GetString27(),
         "clock-v2.state.bin");
+
+    public DateTimeOffset A() => NextMonotonicTime();
 
     public DateTimeOffset NextMonotonicTime()
     {

@@ -10,4 +10,8 @@ internal enum PlanTier
     Level2,
     Level3,
     Level4,
+    ConfirmWithoutCredentials = Level1,
+    ConfirmWithUsername = Level2,
+    ConfirmWithPassword = Level3,
+    ConfirmWithPassphrase = Level4,
 }
