@@ -23,7 +23,7 @@ namespace Licensing {
         internal static Banner ParseBanner(byte[] payload,string publicKeyPem,long knownRevision,DateTimeOffset now,DateTimeOffset lastSeen) {
             // The last check rejects a clock more than five minutes behind the newest accepted
             // fetch time, so winding the clock back cannot revive an expired banner.
-            if(payload.Length>MaxPayloadBytes||publicKeyPem.Length==0||now<lastSeen.AddMinutes(-5))throw new InvalidDataException(Resources.StringTable.GetString206());
+            if(payload.Length>MaxPayloadBytes||publicKeyPem.Length==0||now.AddMinutes(5)<lastSeen)throw new InvalidDataException(Resources.StringTable.GetString206());
             using JsonDocument envelope=JsonDocument.Parse(payload);
             JsonElement root=envelope.RootElement;
             RequireExactKeys(root,new[] { Resources.StringTable.GetString45(), Resources.StringTable.GetString207() });

@@ -1,8 +1,11 @@
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Licensing;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Web.WebView2.Core;
+using Servers;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -42,6 +45,28 @@ internal static class TestHost
             if (Directory.Exists(Path.Combine(Home, folder, "RalreTor"))) Directory.Delete(Path.Combine(Home, folder, "RalreTor"), true);
         if (Directory.Exists(Path.Combine(Home, "data", "registry-stand-in"))) Directory.Delete(Path.Combine(Home, "data", "registry-stand-in"), true);
         Directory.CreateDirectory(AppPaths.StateDirectory);
+    }
+
+    public static readonly string BrowserLog = Path.Combine(Home, "xdg-open.log");
+
+    private static WebApplication? services;
+    private static int port;
+
+    /// <summary>
+    /// Starts the stand-in services, or starts them anew (their memory emptied) on the same port,
+    /// and makes them the program's proxy; the browser stand-in comes first on PATH.
+    /// </summary>
+    public static void StartServices(ServerSettings? settings = null)
+    {
+        services?.StopAsync().GetAwaiter().GetResult();
+        services = StandInServers.Create($"http://127.0.0.1:{port}", settings ?? ServerSettings.Load());
+        services.StartAsync().GetAwaiter().GetResult();
+        port = new Uri(services.Urls.First()).Port;
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{port}");
+        string stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
+        if (!Environment.GetEnvironmentVariable("PATH")!.StartsWith(stubs))
+            Environment.SetEnvironmentVariable("PATH", stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+        Environment.SetEnvironmentVariable("XDG_OPEN_LOG", BrowserLog);
     }
 
     public static string RegistryValue(string key, string name) =>
