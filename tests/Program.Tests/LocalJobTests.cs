@@ -65,7 +65,7 @@ public class LocalJobTests
         using ECDsa foreign = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         string[] parts = Fingerprint.GetFingerprint().Parts;
         var body = new { V = 1, Parts = parts, Type = "personal", Exp = DateTimeOffset.UtcNow.AddDays(30) };
-        foreach (string proof in new[] { "not a proof", Proof(body, foreign), Proof(body with { }, foreign).Replace("LIC1:", "LIC2:") })
+        foreach (string proof in new[] { "not a proof", Proof(body, foreign), Proof(body, foreign).Replace("LIC1:", "LIC2:") })
             Assert.False(page.Result("license.activateOffline", proof).GetProperty("ok").GetBoolean());
         JsonElement unknownKey = page.Result("license.activateOffline", Proof(new { V = 2, Kid = "other", Parts = parts, Type = "personal", Exp = DateTimeOffset.UtcNow.AddDays(30) }, foreign));
         Assert.Equal("The licence was signed by an unknown key.", unknownKey.GetProperty("message").GetString());
