@@ -117,7 +117,7 @@ public class NetworkJobTests
 
     private static string WaitForBrowser()
     {
-        for (int i = 0; i < 100 && !File.Exists(TestHost.BrowserLog); i++) Thread.Sleep(50);
+        for (int i = 0; i < 100 && !(File.Exists(TestHost.BrowserLog) && File.ReadAllText(TestHost.BrowserLog).EndsWith('\n')); i++) Thread.Sleep(50);
         return File.ReadAllText(TestHost.BrowserLog).Trim();
     }
 
