@@ -59,7 +59,8 @@ namespace Licensing
                 // consent file does not.
                 if (File.Exists(this.consentPath))
                 {
-                    var doc = JsonDocument.Parse(File.ReadAllText(this.consentPath)).RootElement;
+                    using JsonDocument consentDocument = JsonDocument.Parse(File.ReadAllText(this.consentPath));
+                    var doc = consentDocument.RootElement;
                     if (!doc.GetProperty(StringTable.GetString259()).GetBoolean())
                     {
                         return new

@@ -27,7 +27,8 @@ internal sealed class FlagStore
 		{
 			if (File.Exists(flagPath))
 			{
-				JsonElement root = JsonDocument.Parse(File.ReadAllText(flagPath)).RootElement;
+				using JsonDocument document = JsonDocument.Parse(File.ReadAllText(flagPath));
+				JsonElement root = document.RootElement;
 				enabled = root.GetProperty(StringTable.GetString259()).GetBoolean();
 			}
 		}
