@@ -1,12 +1,7 @@
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Management;
-using System.Net.NetworkInformation;
 using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -19,7 +14,7 @@ internal sealed class WebViewForm : Form
 {
     #region fields
     private WebMessageBridge? hostBridge;
-    private readonly Microsoft.Web.WebView2.WinForms.WebView2 WV = new() { Dock = DockStyle.Fill };
+    private readonly Microsoft.Web.WebView2.WinForms.WebView2 webView = new() { Dock = DockStyle.Fill };
     #endregion
 
     #region ctor
@@ -29,7 +24,7 @@ internal sealed class WebViewForm : Form
         WindowState = FormWindowState.Maximized;
         MinimumSize = new Size(1000, 700);
         RightToLeft = RightToLeft.Yes;
-        Controls.Add(WV);
+        Controls.Add(webView);
         // WebView2 is initialised after the form is shown, because async setup needs a live window
         // handle.
         Shown += async (_, _) => await InitializeWebViewAsync();
@@ -47,8 +42,8 @@ internal sealed class WebViewForm : Form
             // The user-data folder is created first, because the environment is created with this
             // folder as its user-data location.
             var env = await CoreWebView2Environment.CreateAsync(null, AppPaths.DownloadsDirectory);
-            await WV.EnsureCoreWebView2Async(env);
-            var cw = WV.CoreWebView2;
+            await webView.EnsureCoreWebView2Async(env);
+            var cw = webView.CoreWebView2;
             cw.Settings.AreDevToolsEnabled = false;
             cw.Settings.AreDefaultContextMenusEnabled = false;
             cw.Settings.IsStatusBarEnabled = false;
@@ -100,13 +95,10 @@ internal sealed class WebViewForm : Form
                     // Any other name returns without setting a response, so the request is left to
                     // WebView2.
                     var name = url.AbsolutePath.Split('/').Last();
-                    bool isAllowed;
-                    if (name == StringTable.GetString127()
-                     || name == StringTable.GetString128()
-                     || name == StringTable.GetString129())
-                            isAllowed = true;
-                    else isAllowed = false;
-                    if (!isAllowed) return;
+                    if (name != StringTable.GetString127()
+                     && name != StringTable.GetString128()
+                     && name != StringTable.GetString129())
+                        return;
                     var stream = Assembly.GetExecutingAssembly()
                                          .GetManifestResourceStream(StringTable.GetString130()
                                          + name);
@@ -210,10 +202,7 @@ internal sealed class WebViewForm : Form
                 if (url.AbsolutePath.StartsWith(StringTable.GetString166(), StringComparison.OrdinalIgnoreCase))
                 {
                     var root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, StringTable.GetString167()));
-                    // The eight characters skipped here assume the prefix checked above is eight
-                    // characters long. If that prefix string changes, this count must change with
-                    // it.
-                    var rel = Uri.UnescapeDataString(url.AbsolutePath.Substring(8)).Replace('/', Path.DirectorySeparatorChar);
+                    var rel = Uri.UnescapeDataString(url.AbsolutePath.Substring(StringTable.GetString166().Length)).Replace('/', Path.DirectorySeparatorChar);
                     var fullPath = Path.GetFullPath(Path.Combine(root, rel));
                     // The resolved path must stay inside the root, which has a separator appended.
                     // A path that resolves to the root itself, or to a sibling folder sharing the
