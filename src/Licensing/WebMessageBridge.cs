@@ -25,7 +25,7 @@ namespace Licensing
         public WebMessageBridge(CoreWebView2 coreWebView)
         {
             webView = coreWebView;
-            webView.WebMessageReceived += new System.EventHandler<CoreWebView2WebMessageReceivedEventArgs>(this.OnWebMessageReceived);
+            webView.WebMessageReceived += this.OnWebMessageReceived;
         }
 
         private async void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs args)
@@ -49,9 +49,9 @@ namespace Licensing
                     var key when key == StringTable.GetString325() => this.updateChecker.OpenUrlFromElement(document.RootElement.GetProperty(StringTable.GetString45())),
                     var key when key == StringTable.GetString326() => await this.bannerProvider.GetBannerAsync(),
                     var key when key == StringTable.GetString331() => await new ActivationService().ActivateAsync(),
-                    var key when key == StringTable.GetString327() => (this.flagStore ?? (this.flagStore = new Licensing2.FlagStore(this.sessionManager))).GetState(),
-                    var key when key == StringTable.GetString322() => (this.flagStore ?? (this.flagStore = new Licensing2.FlagStore(this.sessionManager))).SaveFromJson(document.RootElement.GetProperty(StringTable.GetString45())),
-                    var key when key == StringTable.GetString332() => await (this.flagStore ?? (this.flagStore = new Licensing2.FlagStore(this.sessionManager))).SaveAsync(document.RootElement.GetProperty(StringTable.GetString45())),
+                    var key when key == StringTable.GetString327() => (this.flagStore ??= new Licensing2.FlagStore(this.sessionManager)).GetState(),
+                    var key when key == StringTable.GetString322() => (this.flagStore ??= new Licensing2.FlagStore(this.sessionManager)).SaveFromJson(document.RootElement.GetProperty(StringTable.GetString45())),
+                    var key when key == StringTable.GetString332() => await (this.flagStore ??= new Licensing2.FlagStore(this.sessionManager)).SaveAsync(document.RootElement.GetProperty(StringTable.GetString45())),
                     var key when key == StringTable.GetString334() => await this.updateChecker.FetchLatestReleaseAsync(),
                     var key when key == StringTable.GetString335() => await this.updateChecker.InstallUpdateAsync(),
                     var key when key == StringTable.GetString333() => this.sessionManager.GetStatus(),
@@ -120,6 +120,6 @@ namespace Licensing
             this.webView.PostWebMessageAsJson(JsonSerializer.Serialize(response, JsonOptions));
         }
 
-        public void Dispose() => this.webView.WebMessageReceived -= new System.EventHandler<CoreWebView2WebMessageReceivedEventArgs>(this.OnWebMessageReceived);
+        public void Dispose() => this.webView.WebMessageReceived -= this.OnWebMessageReceived;
     }
 }
