@@ -109,14 +109,14 @@ namespace Licensing {
                 using HttpResponseMessage response=await client.GetAsync(FeedUri,HttpCompletionOption.ResponseHeadersRead);
                 // A missing Content-Length compares as false here, so unsized responses go on to
                 // the capped read loop.
-                if(!response.IsSuccessStatusCode||response.Content.Headers.ContentLength>32768)return new EnabledOnly<bool>(false);
+                if(!response.IsSuccessStatusCode||response.Content.Headers.ContentLength>BannerVerifier.MaxPayloadBytes)return new EnabledOnly<bool>(false);
                 using Stream stream=await response.Content.ReadAsStreamAsync();
                 using MemoryStream collected=new();
                 byte[] chunk=new byte[4096]; using CancellationTokenSource cancellation=new(TimeSpan.FromSeconds(5));
                 for(int read;(read=await stream.ReadAsync(chunk,cancellation.Token))>0;) {
                     // The size cap is enforced during the read, so an oversized or unsized body is
                     // stopped at 32768 bytes.
-                    if(collected.Length+read>32768)throw new InvalidDataException();
+                    if(collected.Length+read>BannerVerifier.MaxPayloadBytes)throw new InvalidDataException();
                     collected.Write(chunk,0,read);
                 }
                 payload=collected.ToArray();
