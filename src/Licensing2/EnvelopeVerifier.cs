@@ -1,7 +1,6 @@
 namespace Licensing2;
 
 using System;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using Resources;
@@ -16,20 +15,9 @@ internal static class EnvelopeVerifier
 		// A null key throws here rather than returning false.
 		if (envelope == null || envelope.AccountId != accountId || envelope.DeviceId != deviceId || envelope.RecordId != recordId || string.IsNullOrWhiteSpace(envelope.Signature) || key.Length < 32)
 		  return false;
-		string payload;
-		{
-			DefaultInterpolatedStringHandler handler = new(3, 4);
-			handler.AppendFormatted(envelope.AccountId);
-			handler.AppendLiteral(StringTable.GetString297());
-			handler.AppendFormatted(envelope.DeviceId);
-			handler.AppendLiteral(StringTable.GetString297());
-			handler.AppendFormatted(envelope.RecordId);
-			handler.AppendLiteral(StringTable.GetString297());
-			// The timestamp format comes from the string table; signer and verifier must use the
-			// same one or every signature fails.
-			handler.AppendFormatted<DateTimeOffset>(envelope.ProtectedCreatedAt, StringTable.GetString62());
-			payload = handler.ToStringAndClear();
-		}
+		// The timestamp format comes from the string table; signer and verifier must use the
+		// same one or every signature fails.
+		string payload = $"{envelope.AccountId}{StringTable.GetString297()}{envelope.DeviceId}{StringTable.GetString297()}{envelope.RecordId}{StringTable.GetString297()}{envelope.ProtectedCreatedAt.ToString(StringTable.GetString62())}";
 		// Lowercased hex so the stored signature compares case-insensitively below.
 		var expected = Convert.ToHexString(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(payload))).ToLowerInvariant();
 		// Constant-time comparison; unequal lengths return false. The creation time must also be
