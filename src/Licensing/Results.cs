@@ -23,4 +23,4 @@ internal sealed record ResolvedOnly<T>(T resolved);
 
 internal sealed record PendingPayload<T1, T2>(T1 pending, T2? request);
 
-internal sealed record Quintet<T1, T2, T3, T4, T5>(T1 enabled, T2 signedIn, T3 signInNeeded, T4 bound, T5 service);
+internal sealed record SessionStatus<T1, T2, T3, T4, T5>(T1 enabled, T2 signedIn, T3 signInNeeded, T4 bound, T5 service);

@@ -41,7 +41,7 @@ internal sealed class SessionManager
     /// <summary>
     /// The third flag is true only when an account is stored but no session token is.
     /// </summary>
-    public object GetStatus() => new Quintet<bool, bool, bool, bool, string>(
+    public object GetStatus() => new SessionStatus<bool, bool, bool, bool, string>(
         Enabled,
         File.Exists(sessionFile),
         !File.Exists(sessionFile) && File.Exists(accountFile),
@@ -111,10 +111,10 @@ internal sealed class SessionManager
             var request = new Dictionary<string, string> { [StringTable.GetString346()] = code, [StringTable.GetString349()] = StringTable.GetString350() };
             if (pendingAccount != null) request[StringTable.GetString351()] = pendingAccount;
             Log(StringTable.GetString352());
-            using var http = await httpClient.PostAsync(StringTable.GetString353(), new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, StringTable.GetString354()));
-            Log(StringTable.GetString355() + ((int)http.StatusCode).ToString());
-            http.EnsureSuccessStatusCode();
-            var payload = await http.Content.ReadAsStringAsync();
+            using var response = await httpClient.PostAsync(StringTable.GetString353(), new StringContent(JsonSerializer.Serialize(request), Encoding.UTF8, StringTable.GetString354()));
+            Log(StringTable.GetString355() + ((int)response.StatusCode).ToString());
+            response.EnsureSuccessStatusCode();
+            var payload = await response.Content.ReadAsStringAsync();
             using var doc = JsonDocument.Parse(payload);
             var sessionToken = doc.RootElement.GetProperty(StringTable.GetString343())
                 .GetString() ?? StringTable.GetString46();
@@ -228,8 +228,8 @@ internal sealed class SessionManager
                 // same request.
                 request.Headers.Add(StringTable.GetString389(), requestId);
             }
-            using var http = await httpClient.SendAsync(request);
-            if (http.StatusCode == HttpStatusCode.Unauthorized)
+            using var response = await httpClient.SendAsync(request);
+            if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 // A 401 discards the stored token so the next call fails locally until the user
                 // signs in again; the account file is kept, so the next login stays bound to the
@@ -237,10 +237,10 @@ internal sealed class SessionManager
                 File.Delete(sessionFile);
                 throw new InvalidOperationException(StringTable.GetString390());
             }
-            if (http.StatusCode == HttpStatusCode.Forbidden)
+            if (response.StatusCode == HttpStatusCode.Forbidden)
                 throw new InvalidOperationException(StringTable.GetString391());
-            http.EnsureSuccessStatusCode();
-            using var doc = JsonDocument.Parse(await http.Content.ReadAsStringAsync());
+            response.EnsureSuccessStatusCode();
+            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
             if (action == StringTable.GetString376())
             {
                 if (doc.RootElement.GetProperty(StringTable.GetString366()).GetProperty(StringTable.GetString70()).GetString() != accountId)
