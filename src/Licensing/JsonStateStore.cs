@@ -43,7 +43,7 @@ internal sealed class JsonStateStore {
 			// does not deadlock. When no file exists, the current revision counts as 0.
 			JsonElement? current = ReadSnapshot();
 			long suppliedRevision = replacement.TryGetProperty(StringTable.GetString227(), out JsonElement revisionElement) && revisionElement.TryGetInt64(out long parsedRevision) ? parsedRevision : 0L;
-			long currentRevision = current is JsonElement document && document.TryGetProperty(StringTable.GetString228(), out JsonElement user) && user.TryGetInt64(out long parsedCurrent) ? parsedCurrent : 0L;
+			long currentRevision = current is JsonElement document && document.TryGetProperty(StringTable.GetString228(), out JsonElement storedRevision) && storedRevision.TryGetInt64(out long parsedCurrent) ? parsedCurrent : 0L;
 			// A save is accepted only when the caller's revision equals the stored one, so a
 			// writer holding an older snapshot is refused.
 			if (suppliedRevision != currentRevision) {
