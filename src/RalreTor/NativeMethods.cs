@@ -1,13 +1,5 @@
 using System.ComponentModel;
-using System.Management;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Windows.Forms;
 using Resources;
 
 namespace RalreTor;
